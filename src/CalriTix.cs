@@ -185,7 +185,7 @@ internal class CalriTix : Form
     }
     internal static string SafePath(string root,string relative){
         if(string.IsNullOrWhiteSpace(relative)||relative.Contains(":")||relative.StartsWith("/")||relative.StartsWith("\\")||relative.Split('/','\\').Any(p=>p==".."))throw new Exception("Caminho inválido no pacote.");
-        string rootFull=Path.GetFullPath(root).TrimEnd('\\')+"\\";string target=Path.GetFullPath(Path.Combine(rootFull,relative.Replace('/',Path.DirectorySeparatorChar)));
+        string rootFull=Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar;string target=Path.GetFullPath(Path.Combine(rootFull,relative.Replace('/',Path.DirectorySeparatorChar)));
         if(!target.StartsWith(rootFull,StringComparison.OrdinalIgnoreCase))throw new Exception("Caminho fora do cliente.");return target;
     }
     internal static void Extract(string zip,string folder){Directory.CreateDirectory(folder);using(var archive=ZipFile.OpenRead(zip)){
