@@ -135,8 +135,7 @@ internal class CalriTix : Form
             var uri=new Uri(cfg["manifestUrl"]); if(uri.Scheme!="https") throw new Exception("O endereço de atualização deve usar HTTPS.");
             status.Text = "Consultando a versão do CalriTix…";
             var candidate=await Task.Run(delegate{return FetchManifest(uri);});
-            string request=candidate;
-            manifest=json.Deserialize<Dictionary<string,object>>(Encoding.UTF8.GetString(VerifiedPayload(request,PublicKey)));
+            manifest=json.Deserialize<Dictionary<string,object>>(Encoding.UTF8.GetString(VerifiedPayload(candidate,PublicKey)));
             long build=Convert.ToInt64(manifest["build"]);
             if(!force && build<=LocalBuild){status.Text="Cliente atualizado. Boa diversão!";progress.Value=100;return;}
             if(GameRunning()) throw new Exception("Feche o jogo antes de atualizar o cliente.");
